@@ -15,7 +15,7 @@ namespace UnrailedCrashDumper
 
 		private const string TTITLE = "Unrailed Crash Dumper";
 		private const string DESCRIPTION = "Unrailed has crashed do you want to upload a crash dump ?";
-		public const string ServerURL = "https://crash-reports.example:8443";
+		public static readonly string ServerURL = Environment.GetEnvironmentVariable("CRASH_SERVER_URL") ?? "https://crash-reports.example:8443";
 
 		public static void Main(string[] args)
 		{
