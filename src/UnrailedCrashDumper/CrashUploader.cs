@@ -240,7 +240,7 @@ namespace UnrailedCrashDumper
 							string newFilename = filename;
 
 							Stream stream = File.OpenRead(filename);
-							if (stream.Length > 10 * 1024 * 1024) // use compression on all files which would cost to much of quota
+							if (stream.Length >= 10 * 1024 * 1024) // use compression on all files which would cost to much of quota
 							{
 								newFilename += ".lz4";
 								MemoryStream lzip = new MemoryStream();
