@@ -9,12 +9,8 @@ string reports = app.Configuration["reports"] ?? "reports";
 app.MapPost("/uploadCrashReport", async (HttpRequest request) =>
 {
 	var form = await request.ReadFormAsync();
-	string folder;
-	lock (app)
-	{
-		Directory.CreateDirectory(reports);
-		folder = Directory.CreateDirectory(Path.Combine(reports, (Directory.GetDirectories(reports).Length + 1).ToString())).FullName;
-	}
+	Directory.CreateDirectory(reports);
+	string folder = Directory.CreateDirectory(Path.Combine(reports, (Directory.GetDirectories(reports).Length + 1).ToString())).FullName;
 	File.WriteAllLines(Path.Combine(folder, "fields.txt"), form.Select(field => field.Key + "=" + field.Value));
 	foreach (var file in form.Files)
 	{
