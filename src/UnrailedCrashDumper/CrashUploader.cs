@@ -13,7 +13,7 @@ namespace UnrailedCrashDumper
 		[System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MessageBoxA", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
 		internal static extern int MsgBox(IntPtr hWnd, string lpText, string lpCaption, uint uType);
 
-		private const string TTITLE = "Unrailed Crash Dumper";
+		private const string TITLE = "Unrailed Crash Dumper";
 		private const string DESCRIPTION = "Unrailed has crashed do you want to upload a crash dump ?";
 		public static readonly string ServerURL = Environment.GetEnvironmentVariable("CRASH_SERVER_URL") ?? "https://crash-reports.example:8443";
 
@@ -40,7 +40,7 @@ namespace UnrailedCrashDumper
 					string script = "-e '" +
 						"display dialog \"" + DESCRIPTION + " \" " +
 						"with icon caution " +
-						"with title \"" + TTITLE + "\" " +
+						"with title \"" + TITLE + "\" " +
 						"buttons {\"Yes\" , \"No\"} " +
 						"default button \"No\"" +
 						"'";
@@ -59,7 +59,7 @@ namespace UnrailedCrashDumper
 				}
 				else
 				{
-					string flags = "--question --title \" " + TTITLE + " \" --text \"" + DESCRIPTION + "\" --width=\"300\"";
+					string flags = "--question --title \" " + TITLE + " \" --text \"" + DESCRIPTION + "\" --width=\"300\"";
 
 					var process = System.Diagnostics.Process.Start("zenity", flags);
 					process.WaitForExit();
@@ -68,14 +68,14 @@ namespace UnrailedCrashDumper
 			}
 			else
 			{
-				clicked = MsgBox(IntPtr.Zero, DESCRIPTION, TTITLE, 0x00000004 + 0x00000030 + 0x00000100) == 6;
+				clicked = MsgBox(IntPtr.Zero, DESCRIPTION, TITLE, 0x00000004 + 0x00000030 + 0x00000100) == 6;
 			}
 
 			if (autoUpload || clicked)
 			{
-				if (uploadSmallcrashDump(args) && clicked)
+				if (UploadSmallCrashDump(args) && clicked)
 				{
-					uploadbigCrashDump(args);
+					UploadBigCrashDump(args);
 				}
 			}
 			DeleteBigFiles(args);
@@ -99,7 +99,7 @@ namespace UnrailedCrashDumper
 			}
 		}
 
-		private static bool uploadSmallcrashDump(string[] args)
+		private static bool UploadSmallCrashDump(string[] args)
 		{
 			Console.WriteLine("Upload dump");
 			var streams = new List<Stream>();
@@ -217,7 +217,7 @@ namespace UnrailedCrashDumper
 			return false;
 		}
 
-		private static bool uploadbigCrashDump(string[] args)
+		private static bool UploadBigCrashDump(string[] args)
 		{
 			Console.WriteLine("Upload dump");
 			var streams = new List<Stream>();
