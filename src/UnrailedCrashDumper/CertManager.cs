@@ -75,7 +75,7 @@ rUCGwbCUDI0mxadJ3Bz4WxR6fyNpBK2yAinWEsikxqEt
 
 		internal static void CreateMonoRootCerts()
 		{
-			if (!(Type.GetType("Mono.Runtime") != null))
+			if (Type.GetType("Mono.Runtime") == null)
 				return;
 
 			string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono/new-certs/Trust");

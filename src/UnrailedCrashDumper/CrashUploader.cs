@@ -31,9 +31,9 @@ namespace UnrailedCrashDumper
 			{
 				// Determine between MacOS and Linux
 				bool isMac = Directory.Exists("/Applications")
-							& Directory.Exists("/System")
-							& Directory.Exists("/Users")
-							& Directory.Exists("/Volumes");
+							&& Directory.Exists("/System")
+							&& Directory.Exists("/Users")
+							&& Directory.Exists("/Volumes");
 
 				if (isMac)
 				{
