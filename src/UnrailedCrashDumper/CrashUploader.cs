@@ -147,33 +147,29 @@ namespace UnrailedCrashDumper
 						if (File.Exists("Unrailed.sym"))
 						{
 							FileStream sym = File.OpenRead("Unrailed.sym");
-							StreamContent idsym = new StreamContent(sym);
 							streams.Add(sym);
-							form.Add(idsym, "file_" + index, "Unrailed.sym");
+							form.Add(new StreamContent(sym), "file_" + index, "Unrailed.sym");
 							index++;
 						}
 						if (File.Exists("Unrailed.sdb"))
 						{
 							FileStream sdb = File.OpenRead("Unrailed.sdb");
-							StreamContent idsdb = new StreamContent(sdb);
 							streams.Add(sdb);
-							form.Add(idsdb, "file_" + index, "Unrailed.sdb");
+							form.Add(new StreamContent(sdb), "file_" + index, "Unrailed.sdb");
 							index++;
 						}
 						if (File.Exists("Unrailed.pdb"))
 						{
 							FileStream pdb = File.OpenRead("Unrailed.pdb");
-							StreamContent idpdb = new StreamContent(pdb);
 							streams.Add(pdb);
-							form.Add(idpdb, "file_" + index, "Unrailed.pdb");
+							form.Add(new StreamContent(pdb), "file_" + index, "Unrailed.pdb");
 							index++;
 						}
 						if (File.Exists("Unrailed.exe"))
 						{
 							FileStream exe = File.OpenRead("Unrailed.exe");
-							StreamContent idexe = new StreamContent(exe);
 							streams.Add(exe);
-							form.Add(idexe, "file_" + index, "Unrailed.exe");
+							form.Add(new StreamContent(exe), "file_" + index, "Unrailed.exe");
 							index++;
 						}
 
@@ -243,10 +239,9 @@ namespace UnrailedCrashDumper
 							if (stream.Length >= 10 * 1024 * 1024) // use compression on all files which would cost to much of quota
 							{
 								newFilename += ".lz4";
-								MemoryStream lzip = new MemoryStream();
+								MemoryStream compressed = new MemoryStream();
 
-								LZ4EncoderSettings settings = new LZ4EncoderSettings();
-								LZ4EncoderStream encoder = LZ4Stream.Encode(lzip, settings, true);
+								LZ4EncoderStream encoder = LZ4Stream.Encode(compressed, new LZ4EncoderSettings(), true);
 
 								stream.CopyTo(encoder);
 								encoder.Flush();
@@ -254,8 +249,8 @@ namespace UnrailedCrashDumper
 
 								stream.Dispose();
 
-								stream = lzip;
-								lzip.Position = 0;
+								stream = compressed;
+								compressed.Position = 0;
 
 								File.Delete(filename);
 
