@@ -6,7 +6,7 @@ namespace UnrailedCrashDumper
 	class CertManager
 	{
 		// https://letsencrypt.org/certificates/
-		private const string RootCert2 =
+		private const string IsrgRootX1 =
 		  @"-----BEGIN CERTIFICATE-----
 MIIFazCCA1OgAwIBAgIRAIIQz7DSQONZRGPgu2OCiwAwDQYJKoZIhvcNAQELBQAw
 TzELMAkGA1UEBhMCVVMxKTAnBgNVBAoTIEludGVybmV0IFNlY3VyaXR5IFJlc2Vh
@@ -39,7 +39,7 @@ mRGunUHBcnWEvgJBQl9nJEiU0Zsnvgc/ubhPgXRR4Xq37Z0j4r7g1SgEEzwxA57d
 emyPxgcYxn/eR44/KJ4EBs+lVDR3veyJm+kXQ99b21/+jh5Xos1AnX5iItreGCc=
 -----END CERTIFICATE-----";
 
-		private const string RootCert =
+		private const string LetsEncryptAuthorityX3 =
 		  @"-----BEGIN CERTIFICATE-----
 MIIFjTCCA3WgAwIBAgIRANOxciY0IzLc9AUoUSrsnGowDQYJKoZIhvcNAQELBQAw
 TzELMAkGA1UEBhMCVVMxKTAnBgNVBAoTIEludGVybmV0IFNlY3VyaXR5IFJlc2Vh
@@ -89,14 +89,14 @@ rUCGwbCUDI0mxadJ3Bz4WxR6fyNpBK2yAinWEsikxqEt
 			if (!File.Exists(file))
 			{
 				Console.WriteLine("creating: " + file);
-				File.WriteAllText(file, RootCert);
+				File.WriteAllText(file, LetsEncryptAuthorityX3);
 			}
 
 			file = dir + "/6187b673.0";
 			if (!File.Exists(file))
 			{
 				Console.WriteLine("creating: " + file);
-				File.WriteAllText(file, RootCert2);
+				File.WriteAllText(file, IsrgRootX1);
 			}
 		}
 	}
